@@ -9,6 +9,14 @@ public enum CommercialEntitlementStatus
     CompensatedActive,
     Expired,
     Revoked,
+    Active,
+    GraceActive,
+    Suspended,
+    Trial,
+    GracePeriod,
+    Expiring,
+    GraceReadonly,
+    None,
 }
 
 public enum AuthorizationAvailability

@@ -7,6 +7,7 @@ public enum LicenseApplyStatus
     StaleRequest,
     Rejected,
     VerificationFailed,
+    NotApplied,
 }
 
 public enum OfflineLicenseVerificationFailure
@@ -20,22 +21,8 @@ public enum OfflineLicenseVerificationFailure
     Expired,
     Revoked,
     VerifierUnavailable,
-}
-
-public sealed record OfflineLicenseVerificationContext(
-    ProductContext Product,
-    SessionIdentity Session,
-    string InstallationId,
-    string DevicePublicKeyThumbprint);
-
-public sealed record OfflineLicenseVerificationResult(
-    OfflineLicense? License,
-    OfflineLicenseVerificationFailure Failure = OfflineLicenseVerificationFailure.None)
-{
-    /// <summary>
-    /// A licence together with any failure reason still counts as invalid.
-    /// </summary>
-    public bool IsValid => License is not null && Failure == OfflineLicenseVerificationFailure.None;
+    OfflineWindowExpired,
+    CredentialNotFound,
 }
 
 public interface IOfflineLicenseVerifier
@@ -46,10 +33,6 @@ public interface IOfflineLicenseVerifier
         CancellationToken cancellationToken = default);
 }
 
-public sealed record LicenseApplyResult(
-    LicenseApplyStatus Status,
-    OfflineLicenseVerificationFailure Failure = OfflineLicenseVerificationFailure.None);
-
 public enum RequestKind
 {
     General,
@@ -57,15 +40,3 @@ public enum RequestKind
     RefreshEntitlements,
     VerifyOfflineLicense,
 }
-
-/// <summary>
-/// Opaque ownership proof for an async completion.
-/// </summary>
-public sealed record RequestGenerationToken(
-    string OwnerId,
-    string ProductId,
-    long Generation,
-    long RequestId,
-    RequestKind Kind,
-    string? UserId,
-    string? SessionId);

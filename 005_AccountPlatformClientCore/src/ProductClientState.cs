@@ -156,26 +156,82 @@ public sealed class ProductClientState
                 return false;
             }
 
-            // Clearing pending ids and bumping the generation voids every request started before
-            // this sign-in.
+            changed = InstallSessionUnsafe(identity);
+        }
+
+        RaiseStateChanged(changed);
+        return true;
+    }
+
+    /// <summary>
+    /// Voids every in-flight request before a stored session's token is refreshed, so nothing
+    /// started before the restore can complete against the restored session.
+    /// </summary>
+    public void BeginRestore()
+    {
+        ProductStateSnapshot changed;
+        lock (_gate)
+        {
             _pendingRequests.Clear();
             _generation++;
-            _session = new SessionSnapshot(identity.UserId, identity.SessionId, _generation);
-            _entitlement = null;
-            _offlineLicense = null;
-            _commercialStatus = CommercialEntitlementStatus.Unknown;
-            _authorization = AuthorizationAvailability.None;
-            _network = NetworkState.Unknown;
-            _productRestricted = _definition.IsRestricted;
-            _serverProductRestricted = false;
-            _rejectedThroughEntitlementVersion = null;
-            _clockRollbackDetected = false;
             TouchRevisionUnsafe();
             changed = CreateSnapshotUnsafe();
         }
 
         RaiseStateChanged(changed);
-        return true;
+    }
+
+    /// <summary>
+    /// Installs a restored session once its token is refreshed; when that identity already is the
+    /// current session (a same-session refresh) the state is left as it is.
+    /// </summary>
+    public void CompleteRestore(SessionIdentity identity)
+    {
+        ArgumentNullException.ThrowIfNull(identity);
+        lock (_gate)
+        {
+            if (_session?.UserId == identity.UserId && _session.SessionId == identity.SessionId)
+            {
+                return;
+            }
+        }
+
+        RestoreProduct(identity);
+    }
+
+    /// <summary>
+    /// Installs a stored session as the current one, exactly as an accepted sign-in does.
+    /// </summary>
+    public void RestoreProduct(SessionIdentity identity)
+    {
+        ArgumentNullException.ThrowIfNull(identity);
+        ProductStateSnapshot changed;
+        lock (_gate)
+        {
+            changed = InstallSessionUnsafe(identity);
+        }
+
+        RaiseStateChanged(changed);
+    }
+
+    private ProductStateSnapshot InstallSessionUnsafe(SessionIdentity identity)
+    {
+        // Clearing pending ids and bumping the generation voids every request started before
+        // this sign-in.
+        _pendingRequests.Clear();
+        _generation++;
+        _session = new SessionSnapshot(identity.UserId, identity.SessionId, _generation);
+        _entitlement = null;
+        _offlineLicense = null;
+        _commercialStatus = CommercialEntitlementStatus.Unknown;
+        _authorization = AuthorizationAvailability.None;
+        _network = NetworkState.Unknown;
+        _productRestricted = _definition.IsRestricted;
+        _serverProductRestricted = false;
+        _rejectedThroughEntitlementVersion = null;
+        _clockRollbackDetected = false;
+        TouchRevisionUnsafe();
+        return CreateSnapshotUnsafe();
     }
 
     public bool SignOut()
