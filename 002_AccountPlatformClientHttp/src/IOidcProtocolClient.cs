@@ -24,6 +24,16 @@ internal sealed record ProtocolRefreshResult(
     string IdentityToken,
     DateTimeOffset AccessTokenExpiration);
 
+/// <summary>
+/// The OpenID Connect protocol steps the session needs, so the session never touches Duende's types.
+/// </summary>
+internal interface IOidcProtocolClient
+{
+    Task<ProtocolLoginResult> LoginAsync(CancellationToken cancellationToken);
+
+    Task<ProtocolRefreshResult> RefreshAsync(string refreshToken, CancellationToken cancellationToken);
+}
+
 internal sealed class DuendeOidcProtocolClient : IOidcProtocolClient
 {
     private readonly OidcClient client;

@@ -37,3 +37,30 @@ public sealed record ProductCatalogView(
   ProductPolicyView Policy,
   IReadOnlyList<FeatureView> Features,
   IReadOnlyList<PlanView> Plans);
+
+/// <summary>
+/// A catalogue feature: the code the product checks and the name shown beside the plans.
+/// </summary>
+public sealed record FeatureView(string Code, string DisplayName);
+
+/// <summary>
+/// The signed-in account as one product sees it; Phone and DisplayName may be absent.
+/// </summary>
+public sealed record AccountView(Guid UserId, Guid ProductId, string? Phone, string? DisplayName);
+
+/// <summary>
+/// One product membership of the signed-in account, listed across the account's products.
+/// </summary>
+public sealed record MembershipSummaryView(
+  Guid UserId,
+  Guid ProductId,
+  string ProductCode,
+  string DisplayName,
+  Core.CommercialEntitlementStatus Status,
+  DateTimeOffset? ActiveUntilUtc,
+  bool IsPerpetual);
+
+/// <summary>
+/// Trial uses counted per device; Receipt names the use that the last consume recorded.
+/// </summary>
+public sealed record TrialUsesView(Guid ProductId, int Limit, int Used, int Remaining, string? Receipt);

@@ -60,9 +60,9 @@ public sealed partial class WindowsDeviceLicenseClient(ProductOidcSession sessio
         await _operationGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try {
             using ProductSessionOperation operation = session.BeginOperation(cancellationToken);
-            // The "B" format wraps the GUID in braces. It must match the form that GetScope
-            // receives from the session snapshot, or the scopes differ.
-            CredentialScope scope = GetScope(operation.UserId.ToString("B"));
+            // The "D" form is the one the session snapshot holds, so every path, cleanup included,
+            // lands on the same scope.
+            CredentialScope scope = GetScope(operation.UserId.ToString("D"));
             DateTimeOffset? last = await ReadTrustedTimeAsync(scope, operation.Token).ConfigureAwait(false);
             // A missing checkpoint, or a clock earlier than the recorded time, means rollback
             // cannot be ruled out, so the cached license is refused. An equal time passes.
@@ -124,7 +124,7 @@ public sealed partial class WindowsDeviceLicenseClient(ProductOidcSession sessio
         await _operationGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try {
             using ProductSessionOperation operation = session.BeginOperation(cancellationToken);
-            CredentialScope scope = GetScope(operation.UserId.ToString("B"));
+            CredentialScope scope = GetScope(operation.UserId.ToString("D"));
             DateTimeOffset? last = await ReadTrustedTimeAsync(scope, operation.Token).ConfigureAwait(false);
             // This public overload never creates the first checkpoint. Only a successful
             // acquisition seeds it.
@@ -157,7 +157,7 @@ public sealed partial class WindowsDeviceLicenseClient(ProductOidcSession sessio
 
     private async Task<DeviceLicenseAcquisition> ExecuteAsync(string operationName, string displayName,
         ProductSessionOperation operation) {
-        CredentialScope scope = GetScope(operation.UserId.ToString("B"));
+        CredentialScope scope = GetScope(operation.UserId.ToString("D"));
         DeviceIdentityInfo device = await deviceIdentity.GetOrCreateAsync(scope, operation.Token).ConfigureAwait(false);
         // InstallationId must be a GUID string. Otherwise Guid.Parse throws a FormatException.
         Guid installationId = Guid.Parse(device.InstallationId);
