@@ -120,11 +120,9 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
             new ProductContext(ProductId.ToString(StringTable.GetString96()), clientId, environment),
             [StringTable.GetString264(), StringTable.GetString265(), StringTable.GetString266()],
             PaidFeatures, false), new JwsOfflineLicenseVerifier(issuer, clientId, environment, keys));
-        var options = new ProductOidcOptions { Authority = authority, RedirectUri = new Uri(StringTable.GetString267()), ClientId = clientId, ProductId = ProductId, ProductCode = ProductCode, Environment = environment };
-
-        options.Browser = browserFactory?.Invoke(authority) ?? new SystemLoopbackBrowser();
         // Interactive sign-in may stay open for up to 15 minutes.
-        options.BrowserTimeout = TimeSpan.FromMinutes(15);
+        var options = new ProductOidcOptions { Authority = authority, RedirectUri = new Uri(StringTable.GetString267()), ClientId = clientId, ProductId = ProductId, ProductCode = ProductCode, Environment = environment,
+            Browser = browserFactory?.Invoke(authority) ?? new SystemLoopbackBrowser(), BrowserTimeout = TimeSpan.FromMinutes(15) };
         var store = new WindowsProductTokenStore(storage, options.Environment, authority.AbsoluteUri.TrimEnd('/'), ProductId.ToString(StringTable.GetString96()), clientId);
         var session = new ProductOidcSession(state, options, store);
         
@@ -431,6 +429,56 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
     }
 
     private Task<ProductEntitlementView> FetchEntitlementsAsync(CancellationToken cancellationToken) => Api.GetEntitlementsAsync(cancellationToken);
+
+    /// <summary>
+    /// Authorizes this computer. A licence that arrives but is not applied is an error; a code
+    /// saying another computer took this device's place revokes it here and records the
+    /// displacement before the error goes on to the caller.
+    /// </summary>
+    private async Task<DeviceLicenseAcquisition> AuthorizeDeviceLenientAsync(string displayName, CancellationToken cancellationToken, bool replaceRevokedDevice)
+    {
+        try
+        {
+            var acquisition = await WithSessionRetryAsync(ct => Devices.EnsureAuthorizedAsync(displayName, replaceRevokedDevice, ct), cancellationToken).ConfigureAwait(false);
+            Strict(acquisition);
+            RefreshGate();
+            return acquisition;
+        }
+        catch (ProductApiException ex) when (IsReplacementCode(ex.Code))
+        {
+            Interlocked.Exchange(ref displacedByAnotherComputer, 1);
+            RevokeDevice();
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Runs a call that carries an idempotency key or is otherwise safe to repeat: a refused access
+    /// token is refreshed and the call made once more.
+    /// </summary>
+    private async Task<T> WithSessionRetryAsync<T>(Func<CancellationToken, Task<T>> call, CancellationToken cancellationToken)
+    {
+        try { return await TryReadAsync(call, cancellationToken).ConfigureAwait(false); }
+        catch (ProductApiException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+        {
+            await session.RefreshAsync(cancellationToken).ConfigureAwait(false);
+            return await TryReadAsync(call, cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Each attempt has its own time limit; a network failure of the first attempt is tried once
+    /// more, a second one goes to the caller.
+    /// </summary>
+    private static async Task<T> TryReadAsync<T>(Func<CancellationToken, Task<T>> read, CancellationToken cancellationToken)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            using var source = CreateAttemptSource(cancellationToken);
+            try { return await read(source.Token).ConfigureAwait(false); }
+            catch (Exception ex) when (attempt == 0 && IsNetworkFailure(ex, cancellationToken)) { }
+        }
+    }
 
     private static void Strict(DeviceLicenseAcquisition acquisition)
     {
