@@ -105,7 +105,7 @@ namespace Lanlemex.DownloadHelper
             string full = Path.GetFullPath(Path.Combine(_args.InstallRoot, rel.Replace('/', Path.DirectorySeparatorChar)));
             // The trailing separator keeps a sibling such as "C:\App2" from matching the root
             // "C:\App".
-            if (!full.StartsWith(_args.InstallRoot + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!full.StartsWith(_args.InstallRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new UpdateFailure("更新信息里的文件路径不合法", false, true, false);
             return full;
         }
@@ -189,7 +189,7 @@ namespace Lanlemex.DownloadHelper
                     // Reading MainModule fails for elevated, 32/64-bit mismatched or already
                     // exited processes; those are skipped and so never counted.
                     string path = p.MainModule?.FileName;
-                    if (path != null && path.StartsWith(_args.InstallRoot + "\\", StringComparison.OrdinalIgnoreCase))
+                    if (path != null && path.StartsWith(_args.InstallRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         mine.Add(p);
                 }
                 catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException) { }
