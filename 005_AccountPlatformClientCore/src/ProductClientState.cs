@@ -188,15 +188,19 @@ public sealed class ProductClientState
     public void CompleteRestore(SessionIdentity identity)
     {
         ArgumentNullException.ThrowIfNull(identity);
+        ProductStateSnapshot changed;
         lock (_gate)
         {
+            // Checked and installed under one lock, so no other install can slip in between.
             if (_session?.UserId == identity.UserId && _session.SessionId == identity.SessionId)
             {
                 return;
             }
+
+            changed = InstallSessionUnsafe(identity);
         }
 
-        RestoreProduct(identity);
+        RaiseStateChanged(changed);
     }
 
     /// <summary>
