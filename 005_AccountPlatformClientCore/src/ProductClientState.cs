@@ -185,33 +185,25 @@ public sealed class ProductClientState
     /// Installs a restored session once its token is refreshed; when that identity already is the
     /// current session (a same-session refresh) the state is left as it is.
     /// </summary>
-    public void CompleteRestore(SessionIdentity identity)
+    public void CompleteRestore(SessionIdentity identity) => Restore(identity, keepCurrentSession: true);
+
+    /// <summary>
+    /// Installs a stored session as the current one, exactly as an accepted sign-in does.
+    /// </summary>
+    public void RestoreProduct(SessionIdentity identity) => Restore(identity, keepCurrentSession: false);
+
+    private void Restore(SessionIdentity identity, bool keepCurrentSession)
     {
         ArgumentNullException.ThrowIfNull(identity);
         ProductStateSnapshot changed;
         lock (_gate)
         {
             // Checked and installed under one lock, so no other install can slip in between.
-            if (_session?.UserId == identity.UserId && _session.SessionId == identity.SessionId)
+            if (keepCurrentSession && _session?.UserId == identity.UserId && _session.SessionId == identity.SessionId)
             {
                 return;
             }
 
-            changed = InstallSessionUnsafe(identity);
-        }
-
-        RaiseStateChanged(changed);
-    }
-
-    /// <summary>
-    /// Installs a stored session as the current one, exactly as an accepted sign-in does.
-    /// </summary>
-    public void RestoreProduct(SessionIdentity identity)
-    {
-        ArgumentNullException.ThrowIfNull(identity);
-        ProductStateSnapshot changed;
-        lock (_gate)
-        {
             changed = InstallSessionUnsafe(identity);
         }
 
