@@ -8,7 +8,6 @@ namespace System.Security.Cryptography;
 internal enum DataProtectionScope
 {
     CurrentUser,
-    LocalMachine,
 }
 
 internal static class ProtectedData

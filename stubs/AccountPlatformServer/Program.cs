@@ -1,9 +1,11 @@
 // Stand-in for the account platform's servers, which cannot be had here: an ASP.NET Core minimal API
 // on loopback HTTP serving exactly what the client code calls. Sign-in is plain: the authorize step
 // approves the one test user named on the command line. Billing answers unpaid: orders and payment
-// attempts stay unpaid, and only the Development-only payment notification (called by tests) marks
-// an order paid. The licence service always refuses: a device proof is checked for real, the device
-// is recorded, and no licence is issued. State lives in memory; every reply is computed from it.
+// attempts stay unpaid, and only the Development-only payment notification marks an order paid; that
+// route answers only when the in-process tests build the stand-in with testPayments, which Main never
+// passes. The licence service always refuses: a device proof is checked for real, the device is
+// recorded, and no licence is issued; only the public half of its key is kept. State lives in memory;
+// every reply is computed from it.
 //
 //   dotnet run --project stubs/AccountPlatformServer -- --urls http://127.0.0.1:5080 --user alice [--product product.json]
 using System.Collections.Concurrent;
@@ -26,15 +28,18 @@ public static class Program
 public sealed record PlanSettings(Guid PlanId, string Code, string DisplayName, int DurationDays, long PriceMinor, string Currency);
 
 public sealed record ProductSettings(
-    Guid ProductId, string ProductCode, string DisplayName, string ClientId, string Environment, string[] FreeFeatures,
+    Guid ProductId, string ProductCode, string DisplayName, string ClientId, string Environment,
     FeatureView[] Features, int TrialDays, int TrialUses, int DeviceLimit, int MaximumOfflineHours, PlanSettings[] Plans);
 
-/// <summary>Builds the stand-in from its command line: --user NAME, optional --product FILE, and ASP.NET Core's own --urls.</summary>
+/// <summary>
+/// Builds the stand-in from its command line: --user NAME, optional --product FILE, and ASP.NET Core's own --urls.
+/// Only a test's own call passes testPayments, the one way the payment notification route marks an order paid.
+/// </summary>
 public static class StandIn
 {
     internal static readonly JsonSerializerOptions Json = CreateJson();
 
-    public static WebApplication Build(string[] args)
+    public static WebApplication Build(string[] args, bool testPayments = false)
     {
         var builder = WebApplication.CreateBuilder(args);
         var user = builder.Configuration["user"] ?? throw new ArgumentException("--user NAME names the test user that sign-in approves.");
@@ -44,7 +49,7 @@ public static class StandIn
         // Request bodies are read with the client's snake_case names.
         builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
         var app = builder.Build();
-        new Platform(product, user).Map(app);
+        new Platform(product, user, testPayments).Map(app);
         return app;
     }
 
@@ -56,7 +61,7 @@ public static class StandIn
     }
 }
 
-internal sealed class Platform(ProductSettings product, string userName)
+internal sealed class Platform(ProductSettings product, string userName, bool testPayments)
 {
     private const string TermsVersion = "2026-01";
     private static readonly TimeSpan AccessLifetime = TimeSpan.FromMinutes(10);
@@ -64,7 +69,7 @@ internal sealed class Platform(ProductSettings product, string userName)
     private readonly object gate = new();
     private readonly Guid userId = Guid.NewGuid();
     private readonly RSA identityKey = RSA.Create(2048);
-    private readonly ECDsa licenseKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private readonly string licensePublicKeyPem = CreateLicensePublicKey();
     private readonly Dictionary<string, AuthorizationCode> codes = new(StringComparer.Ordinal);
     private readonly Dictionary<string, Guid> accessTokens = new(StringComparer.Ordinal);
     private readonly Dictionary<string, Guid> refreshTokens = new(StringComparer.Ordinal);
@@ -134,7 +139,7 @@ internal sealed class Platform(ProductSettings product, string userName)
         app.MapGet("/v1/license-keys", (HttpContext http) => Results.Json(new
         {
             issuer = Issuer(http),
-            keys = new[] { new { kid = "license-1", alg = "ES256", public_key_pem = licenseKey.ExportSubjectPublicKeyInfoPem() } },
+            keys = new[] { new { kid = "license-1", alg = "ES256", public_key_pem = licensePublicKeyPem } },
         }));
 
         app.MapGet("/v1/me", (HttpContext http) => Authorized(http, _ => Ok(new AccountView(userId, product.ProductId, null, userName))));
@@ -152,7 +157,7 @@ internal sealed class Platform(ProductSettings product, string userName)
             trialUses.TryGetValue(device, out var used) && used.Remove(key)
                 ? Ok(TrialUses(device, key))
                 : Error(404, "TRIAL_USE_NOT_FOUND", "No trial use was recorded under that key.")));
-        p.MapGet("/me/entitlements", (HttpContext http) => Authorized(http, _ => Ok(Entitlement(false))));
+        p.MapGet("/me/entitlements", (HttpContext http) => Authorized(http, _ => Ok(Entitlement())));
         p.MapPost("/trials", (HttpContext http) => Authorized(http, _ => Idempotent(http, "trial", () =>
         {
             if (trialClaimed || Status() == CommercialEntitlementStatus.PaidActive)
@@ -160,7 +165,7 @@ internal sealed class Platform(ProductSettings product, string userName)
             trialClaimed = true;
             (status, activeFrom, activeUntil, perpetual) = (CommercialEntitlementStatus.TrialActive, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(product.TrialDays), false);
             version++;
-            return (Entitlement(false), null);
+            return (Entitlement(), null);
         }, reply => ((ProductEntitlementView)reply) with { IsReplay = true })));
         p.MapPost("/orders", (HttpContext http, OrderRequest body) => Authorized(http, _ => Idempotent(http, "order", () =>
         {
@@ -184,9 +189,9 @@ internal sealed class Platform(ProductSettings product, string userName)
         }, reply => ((ProductPaymentAttemptView)reply) with { IsReplay = true }))));
         p.MapGet("/orders/{id:guid}/payments", (HttpContext http, Guid id) => Authorized(http, _ => WithOrder(id, order => Ok(order.Attempts))));
         p.MapPost("/orders/{id:guid}/payments/{attempt:guid}/query", (HttpContext http, Guid id, Guid attempt) =>
-            Authorized(http, _ => WithAttempt(id, attempt, (order, value) => value with { LastQueriedAtUtc = DateTimeOffset.UtcNow })));
+            Authorized(http, _ => WithAttempt(id, attempt, value => value with { LastQueriedAtUtc = DateTimeOffset.UtcNow })));
         p.MapPost("/orders/{id:guid}/payments/{attempt:guid}/close", (HttpContext http, Guid id, Guid attempt) =>
-            Authorized(http, _ => WithAttempt(id, attempt, (order, value) => value.Status == "pending" ? value with { Status = "closed", ClosedAtUtc = DateTimeOffset.UtcNow } : value)));
+            Authorized(http, _ => WithAttempt(id, attempt, value => value.Status == "pending" ? value with { Status = "closed", ClosedAtUtc = DateTimeOffset.UtcNow } : value)));
         p.MapGet("/orders/{id:guid}/refund-preview", (HttpContext http, Guid id) => Authorized(http, _ => WithOrder(id, order =>
         {
             var before = order.Paid is null ? [] : new[] { new RefundTimelineView("order", order.Id.ToString("D"), order.Paid, order.Plan.DurationDays == 0 ? null : order.Paid.Value.AddDays(order.Plan.DurationDays), order.Plan.DurationDays == 0) };
@@ -205,6 +210,8 @@ internal sealed class Platform(ProductSettings product, string userName)
         app.MapPost("/_development/products/{code}/orders/{id:guid}/payment-notifications", (HttpContext http, string code, Guid id, NotificationRequest body) =>
             product.Environment != "Development" || code != product.ProductCode
                 ? Error(404, "NOT_FOUND", "Payment simulation exists only in the Development environment.")
+                : !testPayments
+                ? Error(403, "PAYMENT_SIMULATION_REFUSED", "Billing answers unpaid: only the tests' own stand-in marks an order paid.")
                 : Authorized(http, _ => WithOrder(id, order => PaymentNotification(order, body.NotificationId))));
 
         p.MapPost("/device-challenges", (HttpContext http, ChallengeRequest body) => Authorized(http, _ => CreateChallenge(body)));
@@ -265,11 +272,11 @@ internal sealed class Platform(ProductSettings product, string userName)
     private IResult WithOrder(Guid id, Func<Order, IResult> handle) =>
         orders.TryGetValue(id, out var order) ? handle(order) : Error(404, "ORDER_NOT_FOUND", "No such order.");
 
-    private IResult WithAttempt(Guid orderId, Guid attemptId, Func<Order, ProductPaymentAttemptView, ProductPaymentAttemptView> change) => WithOrder(orderId, order =>
+    private IResult WithAttempt(Guid orderId, Guid attemptId, Func<ProductPaymentAttemptView, ProductPaymentAttemptView> change) => WithOrder(orderId, order =>
     {
         var index = order.Attempts.FindIndex(attempt => attempt.Id == attemptId);
         if (index < 0) return Error(404, "PAYMENT_NOT_FOUND", "No such payment attempt.");
-        var attempt = order.Attempts[index] = change(order, order.Attempts[index]) with { IsReplay = false };
+        var attempt = order.Attempts[index] = change(order.Attempts[index]) with { IsReplay = false };
         return Ok(new ProductPaymentQueryView(attempt, OrderView(order).Status, OrderView(order).PaymentStatus, OrderView(order).FulfillmentStatus, false));
     });
 
@@ -309,7 +316,7 @@ internal sealed class Platform(ProductSettings product, string userName)
             }
             else if (form["grant_type"] == "refresh_token")
             {
-                // Refresh tokens rotate: the one presented is spent whether or not it was known.
+                // Refresh tokens rotate: a known one is spent and replaced; an unknown one is refused.
                 if (!refreshTokens.Remove(form["refresh_token"].ToString(), out session))
                     return Results.Json(new { error = "invalid_grant" }, statusCode: 400);
             }
@@ -350,6 +357,13 @@ internal sealed class Platform(ProductSettings product, string userName)
         product.Plans.Select(plan => new PlanView(product.ProductId, plan.PlanId, 1, plan.Code, plan.DisplayName, plan.DurationDays, plan.PriceMinor,
             plan.Currency, TermsVersion, PaidFeatures, product.DeviceLimit, product.MaximumOfflineHours, true, DateTimeOffset.UnixEpoch, Guid.Empty)).ToArray());
 
+    // The licence key pair is made at start and its private half let go at once: nothing here can sign a licence.
+    private static string CreateLicensePublicKey()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        return key.ExportSubjectPublicKeyInfoPem();
+    }
+
     private string[] PaidFeatures => product.Features.Select(feature => feature.Code).ToArray();
 
     /// <summary>A trial or paid membership whose end has passed reads as expired.</summary>
@@ -358,12 +372,12 @@ internal sealed class Platform(ProductSettings product, string userName)
             ? CommercialEntitlementStatus.Expired
             : status;
 
-    private ProductEntitlementView Entitlement(bool replay)
+    private ProductEntitlementView Entitlement()
     {
         var current = Status();
         var features = current is CommercialEntitlementStatus.TrialActive or CommercialEntitlementStatus.PaidActive ? PaidFeatures : [];
         return new(userId, product.ProductId, current, activeFrom, activeUntil, activeUntil, features, product.DeviceLimit,
-            product.MaximumOfflineHours, version, replay, perpetual);
+            product.MaximumOfflineHours, version, false, perpetual);
     }
 
     private TrialUsesView TrialUses(string device, string? receipt)

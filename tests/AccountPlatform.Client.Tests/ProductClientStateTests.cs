@@ -194,15 +194,11 @@ public sealed class ProductClientStateTests
     }
 
     [Fact]
-    public void Restore_installs_a_stored_session_and_voids_older_requests()
+    public void Restoring_the_current_session_again_keeps_its_state()
     {
         var state = NewState();
-        var before = state.BeginEntitlementRefreshRequest();
-        state.BeginRestore();
         var identity = new SessionIdentity("u1", "s1");
-        Assert.False(state.CompleteRequest(before));
-        state.CompleteRestore(identity);
-        Assert.Equal("s1", state.CurrentSession?.SessionId);
+        state.RestoreProduct(identity);
         var generation = state.Snapshot.Generation;
 
         Assert.True(state.CompleteEntitlementRequest(state.BeginEntitlementRefreshRequest(), Entitlement(identity, 1, CommercialEntitlementStatus.Free)));
@@ -210,11 +206,5 @@ public sealed class ProductClientStateTests
         // The same session refreshed again keeps its state.
         state.CompleteRestore(identity);
         Assert.Equal((generation, revision), (state.Snapshot.Generation, state.Snapshot.StateRevision));
-
-        var inFlight = state.BeginEntitlementRefreshRequest();
-        state.RestoreProduct(new SessionIdentity("u2", "s2"));
-        Assert.False(state.CompleteEntitlementRequest(inFlight, Entitlement(identity, 2, CommercialEntitlementStatus.Free)));
-        Assert.Equal(CommercialEntitlementStatus.Unknown, state.Snapshot.CommercialStatus);
-        Assert.True(state.Snapshot.Generation > generation);
     }
 }

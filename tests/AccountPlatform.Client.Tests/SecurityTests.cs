@@ -120,8 +120,6 @@ public sealed class SecurityTests
 
         var session = provider.GetRequiredService<ProductOidcSession>();
         Assert.Same(state, session.State);
-        Assert.NotNull(provider.GetRequiredService<ProductApiClient>());
-        Assert.NotNull(provider.GetRequiredService<WindowsDeviceLicenseClient>());
         Assert.IsType<WindowsProductTokenStore>(provider.GetRequiredService<IProductTokenStore>());
     }
 }

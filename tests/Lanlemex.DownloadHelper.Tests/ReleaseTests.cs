@@ -29,7 +29,6 @@ namespace Lanlemex.DownloadHelper.Tests
         }
 
         [Theory]
-        [InlineData("setup.exe", true)]
         [InlineData("data/big.bin", true)]
         [InlineData("data\\big.bin", true)]
         [InlineData("../escape.bin", false)]

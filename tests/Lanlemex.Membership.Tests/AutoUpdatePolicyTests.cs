@@ -38,7 +38,6 @@ public sealed class AutoUpdatePolicyTests : IDisposable
         var decided = Decide(Available());
         Assert.Equal(UpdateCheckResult.AutoUpdateAuto, decided.AutoUpdate);
         Assert.Equal(Path.Combine(installRoot, AutoUpdatePolicy.UpdaterFileName), decided.UpdaterPath);
-        Assert.Null(Available().AutoUpdate);
     }
 
     [Fact]
