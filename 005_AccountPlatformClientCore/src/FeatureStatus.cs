@@ -9,14 +9,16 @@ public enum CommercialEntitlementStatus
     CompensatedActive,
     Expired,
     Revoked,
-    Active,
     GraceActive,
     Suspended,
-    Trial,
-    GracePeriod,
     Expiring,
     GraceReadonly,
     None,
+    // The membership code reads the platform's statuses under shorter names: declared last, so
+    // they shift no value above.
+    Active = PaidActive,
+    Trial = TrialActive,
+    GracePeriod = GraceActive,
 }
 
 public enum AuthorizationAvailability

@@ -168,6 +168,8 @@ public sealed class ProductClientStateTests
             Entitlement(who, 1, CommercialEntitlementStatus.PaidActive, until: Start.AddHours(1))));
         clock.UtcNow = Start.AddHours(2);
         Assert.Equal(CommercialEntitlementStatus.Expired, state.Snapshot.CommercialStatus);
+        // A paid membership without an end time must be perpetual.
+        Assert.Throws<ArgumentException>(() => new EntitlementSnapshot("p1", who.UserId, who.SessionId, 2, CommercialEntitlementStatus.PaidActive, null, ["pro"]));
     }
 
     [Fact]
