@@ -93,23 +93,40 @@ namespace Lanlemex.DownloadHelper
         public PillButton(bool primary)
         {
             FlatStyle = FlatStyle.Flat;
+            // The flat border is a rectangle, which the rounded region would cut down to its top and
+            // bottom lines; the outline is drawn along the pill in OnPaint instead.
+            FlatAppearance.BorderSize = 0;
             FlatAppearance.BorderColor = primary ? LanlemexTheme.Accent : LanlemexTheme.Line;
             BackColor = primary ? LanlemexTheme.Accent : Color.White;
             ForeColor = primary ? Color.White : LanlemexTheme.Ink;
             Cursor = Cursors.Hand;
         }
 
+        static GraphicsPath Pill(float x, float y, float width, float height)
+        {
+            var path = new GraphicsPath();
+            float d = Math.Max(1, height);
+            path.AddArc(x, y, d, d, 90, 180);
+            path.AddArc(x + width - d, y, d, d, 270, 180);
+            path.CloseFigure();
+            return path;
+        }
+
         protected override void OnSizeChanged(EventArgs e)
         {
             base.OnSizeChanged(e);
-            using (var path = new GraphicsPath())
-            {
-                int d = Math.Max(1, Height);
-                path.AddArc(0, 0, d, d, 90, 180);
-                path.AddArc(Width - d, 0, d, d, 270, 180);
-                path.CloseFigure();
+            using (var path = Pill(0, 0, Width, Height))
                 Region = new Region(path);
-            }
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            // Inset by a pixel so the region does not clip the outline's outer edge.
+            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+            using (var pen = new Pen(FlatAppearance.BorderColor))
+            using (var path = Pill(1, 1, Width - 3, Height - 3))
+                e.Graphics.DrawPath(pen, path);
         }
     }
 }

@@ -64,11 +64,15 @@ namespace Lanlemex.DownloadHelper
             File.Move(temporary, path);
         }
 
-        /// <summary>A failed attempt at a version; the second one for the same version makes AutoUpdatePolicy give up.</summary>
+        /// <summary>
+        /// A failed attempt at a version; the second one for the same version makes AutoUpdatePolicy give up.
+        /// Its downloaded files are gone, so it is no longer ready for a silent update.
+        /// </summary>
         public void RecordFailure(string version)
         {
             Switch(version);
             Failures++;
+            if (ReadyVersion == version) ReadyVersion = "";
         }
 
         /// <summary>A network problem pauses the version for a while without counting as a failure.</summary>

@@ -89,7 +89,7 @@ namespace Lanlemex.DownloadHelper.Tests
             var loaded = UpdateState.Load();
             Assert.Equal((state.Version, state.Failures, state.RetryAfterUtc), (loaded.Version, loaded.Failures, loaded.RetryAfterUtc));
             loaded.RecordFailure("2.0.0");
-            Assert.Equal(2, loaded.Failures);
+            Assert.Equal((2, ""), (loaded.Failures, loaded.ReadyVersion));
             // A record for another version starts again from nothing.
             loaded.RecordFailure("2.1.0");
             Assert.Equal((1, ""), (loaded.Failures, loaded.RetryAfterUtc));
