@@ -104,7 +104,7 @@ public static class AutoUpdatePolicy
             var root = document.RootElement;
             // A non-integer or absent "failures" counts as 0; an unparsable "retryAfter" is
             // treated as absent.
-            int failures = root.TryGetProperty("failures", out var value)
+            int failures = root.TryGetProperty("failures", out var value) && value.ValueKind == JsonValueKind.Number
                 && value.TryGetInt32(out var number) ? number : 0;
             DateTimeOffset? retryAfter = DateTimeOffset.TryParse(StringProperty(root, "retryAfter"), out var time)
                 ? time : null;

@@ -253,10 +253,11 @@ public sealed class MembershipService : IAsyncDisposable
         var diagnostics = license;
         // Buying is offered when a feature is already allowed or at least one trial use remains.
         var canBuy = !tampered && (selectedFeature || _trialUses?.Remaining > 0);
-        var challenge = signedIn || _smsInteraction is null ? null : new
+        // Read once: the browser step clears the field on another thread when it ends.
+        var challenge = signedIn || _smsInteraction is not { } interaction ? null : new
         {
-            available = _smsInteraction.SmsAvailable,
-            terms = _smsInteraction.TermsVersion,
+            available = interaction.SmsAvailable,
+            terms = interaction.TermsVersion,
             sent = smsReceipt is not null,
             test = MembershipRuntime.IsTestMode && smsReceipt?.IsSimulation == true ? smsReceipt.TestCode : null,
             cooldown = smsReceipt is not null ? Math.Max(0, (int)Math.Ceiling((smsReceipt.ResendAllowedUtc - DateTimeOffset.UtcNow).TotalSeconds)) : 0,

@@ -20,7 +20,7 @@ public sealed class AutoUpdatePolicyTests : IDisposable
         new(UpdateCheckResult.StatusUpdateAvailable, "", "1.0.0", latest);
 
     // The state file as the updater writes it.
-    private void State(string product, string version, int failures, DateTimeOffset? retryAfter = null, string readyVersion = "")
+    private void State(string product, string version, object failures, DateTimeOffset? retryAfter = null, string readyVersion = "")
     {
         Directory.CreateDirectory(Path.Combine(stateRoot, product));
         File.WriteAllText(Path.Combine(stateRoot, product, "update-attempts.json"), JsonSerializer.Serialize(new
@@ -65,6 +65,9 @@ public sealed class AutoUpdatePolicyTests : IDisposable
         Assert.NotNull(givenUp.UpdaterPath);
         // A record for another version does not hold back this one.
         Assert.Equal(UpdateCheckResult.AutoUpdateAuto, Decide(Available("2.1.0")).AutoUpdate);
+        // A failures field that is not a number counts as no failures.
+        State("demo", "2.0.0", failures: "2");
+        Assert.Equal(UpdateCheckResult.AutoUpdateAuto, Decide(Available()).AutoUpdate);
 
         State("demo", "2.0.0", failures: 1, retryAfter: Now.AddHours(1));
         var paused = Decide(Available());
