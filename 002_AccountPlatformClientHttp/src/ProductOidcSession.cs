@@ -108,6 +108,12 @@ public sealed class ProductOidcSession : IAsyncDisposable
                 // The generation is checked before saving so a result that went stale during login
                 // is never persisted.
                 EnsureCurrent(operationGeneration, operationToken.Token);
+                // A sign-in that CompleteSignIn will refuse (begun during a session, or superseded
+                // by one completed since) is refused before saving, so the stored tokens stay.
+                if (request.UserId is not null || state.Snapshot.Generation != request.Generation)
+                {
+                    throw new OperationCanceledException("The sign-in result became stale.");
+                }
                 await tokenStore.SaveAsync(next, cancellationToken).ConfigureAwait(false);
                 lock (generationGate)
                 {
@@ -153,11 +159,17 @@ public sealed class ProductOidcSession : IAsyncDisposable
                 return false;
             }
             ValidateStoredTokens(loaded);
+            // Read once under the lock: a concurrent sign-out may clear the field.
+            OidcTokenSet? inMemory;
+            lock (generationGate)
+            {
+                inMemory = tokens;
+            }
             // The same session is already in memory, so only an expiring access token needs work
             // and Restoring is not entered.
-            if (tokens?.SessionId == loaded.SessionId)
+            if (inMemory?.SessionId == loaded.SessionId)
             {
-                if (!NeedsRefresh(tokens))
+                if (!NeedsRefresh(inMemory))
                 {
                     return true;
                 }

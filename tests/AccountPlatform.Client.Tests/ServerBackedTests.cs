@@ -44,6 +44,24 @@ public sealed class ServerBackedTests : IAsyncLifetime
         }
     }
 
+    // Holds the first sign-in in the browser until released; later ones pass straight through.
+    private sealed class HeldBrowser : IBrowser
+    {
+        private int calls;
+        public TaskCompletionSource Entered { get; } = new();
+        public TaskCompletionSource Released { get; } = new();
+
+        public async Task<BrowserResult> InvokeAsync(BrowserOptions options, CancellationToken cancellationToken = default)
+        {
+            if (Interlocked.Increment(ref calls) == 1)
+            {
+                Entered.SetResult();
+                await Released.Task;
+            }
+            return await new RedirectBrowser().InvokeAsync(options, cancellationToken);
+        }
+    }
+
     // Rewrites reply bodies, standing in for a server that answers for someone else.
     private sealed class RewritingHandler(string from, string to) : DelegatingHandler(new HttpClientHandler())
     {
@@ -60,7 +78,7 @@ public sealed class ServerBackedTests : IAsyncLifetime
     }
 
     private ProductOidcSession Session(IProductTokenStore store, Guid? productId = null, string environment = "Development",
-        TimeSpan? refreshBeforeExpiry = null, HttpMessageHandler? apiHandler = null)
+        TimeSpan? refreshBeforeExpiry = null, HttpMessageHandler? apiHandler = null, IBrowser? browser = null)
     {
         var id = productId ?? ProductId;
         var state = new ProductClientState(
@@ -69,7 +87,7 @@ public sealed class ServerBackedTests : IAsyncLifetime
         return new ProductOidcSession(state, new ProductOidcOptions
         {
             Authority = authority, RedirectUri = new Uri("http://127.0.0.1:7890/callback"), ClientId = "demo-desktop", ProductId = id,
-            ProductCode = "demo", Environment = environment, Browser = new RedirectBrowser(),
+            ProductCode = "demo", Environment = environment, Browser = browser ?? new RedirectBrowser(),
             RefreshBeforeExpiry = refreshBeforeExpiry ?? TimeSpan.FromMinutes(1),
         }, store, apiHandler: apiHandler);
     }
@@ -89,6 +107,21 @@ public sealed class ServerBackedTests : IAsyncLifetime
         Assert.Equal("product_context_mismatch", (await Assert.ThrowsAsync<ProductOidcException>(() => other.SignInAsync())).Code);
         Assert.Null(other.State.CurrentSession);
         Assert.Null(await store.LoadAsync());
+    }
+
+    [Fact]
+    public async Task A_superseded_sign_in_leaves_the_newer_session_stored()
+    {
+        var store = new VolatileProductTokenStore();
+        var browser = new HeldBrowser();
+        await using var session = Session(store, browser: browser);
+        var older = session.SignInAsync();
+        await browser.Entered.Task;
+        var newer = await session.SignInAsync();
+        browser.Released.SetResult();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => older);
+        Assert.Equal(newer.SessionId, session.State.CurrentSession?.SessionId);
+        Assert.Equal(newer.SessionId, (await store.LoadAsync())!.SessionId.ToString("D"));
     }
 
     [Fact]
