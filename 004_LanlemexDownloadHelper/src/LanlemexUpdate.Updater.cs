@@ -65,7 +65,9 @@ namespace Lanlemex.DownloadHelper {
 
             Place(_bar, 28, 104, 464, 10);
             _bar.BackColor = Color.FromArgb(230, 236, 238);
-            _bar.Paint += (s, e) => e.Graphics.FillRectangle(new SolidBrush(Accent), 0, 0, (int)(_bar.Width * _fraction), _bar.Height);
+            _bar.Paint += (s, e) => {
+                using (SolidBrush brush = new SolidBrush(Accent)) e.Graphics.FillRectangle(brush, 0, 0, (int)(_bar.Width * _fraction), _bar.Height);
+            };
 
             Place(_detail, 28, 122, 464, 22);
             _detail.ForeColor = Color.FromArgb(102, 112, 116);
@@ -153,11 +155,21 @@ namespace Lanlemex.DownloadHelper {
         void ShowWhere() {
             string dir = _dir;
             string root = Path.GetPathRoot(dir);
-            long free = new DriveInfo(root).AvailableFreeSpace;
+            long? free = FreeSpace(root);
             // Example: a 3 GB download needs 4 GB free on that drive before the warning goes away.
             long need = _plan.Total + 1073741824L;   // 另留 1 GB 给安装和校验
             _where.ForeColor = free < need ? Color.FromArgb(180, 58, 47) : Color.FromArgb(102, 112, 116);
-            _where.Text = "临时存放到：" + dir + "\n" + root + " 盘剩余 " + Human(free) + (free < need ? "，空间不够，请更改位置" : "；安装完成后自动删除");
+            _where.Text = "临时存放到：" + dir + (free == null ? "" : "\n" + root + " 盘剩余 " + Human(free.Value) + (free < need ? "，空间不够，请更改位置" : "；安装完成后自动删除"));
+        }
+
+        // DriveInfo takes only a drive's root; a network share (\\server\share) has none, so its
+        // free space is unknown (null) and neither warns nor blocks.
+        static long? FreeSpace(string root) {
+            try {
+                return new DriveInfo(root).AvailableFreeSpace;
+            } catch (ArgumentException) {
+                return null;
+            }
         }
 
         void PickFolder() {
@@ -176,7 +188,7 @@ namespace Lanlemex.DownloadHelper {
         }
 
         async void Start() {
-            long free = new DriveInfo(Path.GetPathRoot(_dir)).AvailableFreeSpace;
+            long? free = FreeSpace(Path.GetPathRoot(_dir));
             // Bytes already in the folder from an earlier run count as space that is already used,
             // so a resumed download is not blocked by the free-space check.
             long present = Directory.Exists(_dir) ? new DirectoryInfo(_dir).GetFiles().Sum(f => f.Length) : 0;

@@ -325,8 +325,9 @@ namespace Lanlemex.DownloadHelper {
                     _status("正在下载…");
                     return;
                 } catch (Exception ex) when (ex is WebException || ex is IOException) {
-                    // 这一轮有新字节落盘就重新计数，只有原地踏步才算一次失败
-                    failures = (File.Exists(part) ? new FileInfo(part).Length : 0) > have ? 0 : failures + 1;
+                    // 这一轮有新字节落盘（且没超出清单大小）就重新计数，原地踏步或写过头都算一次失败
+                    long now = File.Exists(part) ? new FileInfo(part).Length : 0;
+                    failures = now > have && now <= item.Size ? 0 : failures + 1;
                     if (failures >= _retries) throw;
                     _status("网络不稳定，正在重试…");
                     _progress(_done);

@@ -112,6 +112,17 @@ namespace Lanlemex.DownloadHelper.Tests
         }
 
         [Fact]
+        public void A_body_longer_than_stated_fails_after_the_retries()
+        {
+            // Bytes written past the stated size are no progress: the retries run out instead of
+            // the download starting over for ever.
+            var run = Task.Run(() => Run(PlanFor(_body.Take(1000).ToArray())));
+            Assert.True(((IAsyncResult)run).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60)));
+            Assert.IsType<IOException>(run.Exception.InnerException);
+            Assert.Equal(2, _requests);
+        }
+
+        [Fact]
         public void A_hash_mismatch_is_retried_once_then_fails()
         {
             var other = (byte[])_body.Clone();
