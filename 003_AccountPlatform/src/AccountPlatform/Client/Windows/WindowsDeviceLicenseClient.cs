@@ -101,11 +101,15 @@ public sealed partial class WindowsDeviceLicenseClient(ProductOidcSession sessio
     /// clean-account cleanup. Server authorization still requires a fresh online proof.
     /// </summary>
     public void ClearCachedLicense() {
-        // This path does not take the operation gate, so it can run alongside an in-progress
-        // operation.
-        SessionSnapshot? snapshot = session.State.CurrentSession;
-        // Without a current session there is no scope to clear, and nothing is deleted.
-        if (snapshot is not null) DeleteAll(GetScope(snapshot.UserId));
+        // The operation gate is taken (synchronously) so an acquisition in progress cannot write
+        // the license and checkpoint back after they were cleared.
+        _operationGate.Wait();
+        try {
+            SessionSnapshot? snapshot = session.State.CurrentSession;
+            // Without a current session there is no scope to clear, and nothing is deleted.
+            if (snapshot is not null) DeleteAll(GetScope(snapshot.UserId));
+        }
+        finally { _operationGate.Release(); }
     }
 
     /// <summary>
