@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 dotnet build Security.sln -nologo -v q
-dotnet build 004_LanlemexDownloadHelper/Lanlemex.DownloadHelper.csproj -nologo -v q -p:LanlemexRole=updater
+dotnet build Lanlemex.DownloadHelper/Lanlemex.DownloadHelper.csproj -nologo -v q -p:LanlemexRole=updater
 dotnet test Security.sln --no-build -nologo -v q
 
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')

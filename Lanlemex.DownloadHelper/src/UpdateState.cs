@@ -8,7 +8,7 @@ using System.Web.Script.Serialization;
 namespace Lanlemex.DownloadHelper
 {
     /// <summary>
-    /// The updater's record of attempts, in update-attempts.json under Root. AutoUpdatePolicy (001)
+    /// The updater's record of attempts, in update-attempts.json under Root. AutoUpdatePolicy (Lanlemex.Membership)
     /// reads the same file with the same keys: version, failures, retryAfter, readyVersion.
     /// </summary>
     sealed class UpdateState

@@ -90,7 +90,7 @@ namespace Lanlemex.DownloadHelper
         public bool PatchProblem { get; }
     }
 
-    /// <summary>Release versions, ordered by the rules of UpdateChecker.TryParseVersion and Compare (001).</summary>
+    /// <summary>Release versions, ordered by the rules of UpdateChecker.TryParseVersion and Compare (Lanlemex.Membership).</summary>
     sealed class SemVer
     {
         public int[] Parts;

@@ -8,7 +8,7 @@ namespace Lanlemex.DownloadHelper
 {
     /// <summary>
     /// An installer or patch is ours when it carries a valid Authenticode signature by the same
-    /// signer as this program: the rule of AutoUpdatePolicy.TrustedUpdaterSignature (001).
+    /// signer as this program: the rule of AutoUpdatePolicy.TrustedUpdaterSignature (Lanlemex.Membership).
     /// </summary>
     static class CodeSignature
     {
