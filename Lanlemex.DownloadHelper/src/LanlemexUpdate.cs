@@ -77,7 +77,7 @@ namespace Lanlemex.DownloadHelper {
 
         public static bool Verify(byte[] data, byte[] signatureFile) {
             try {
-                Dictionary<string, object> document = (Dictionary<string, object>)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(signatureFile));
+                Dictionary<string, object> document = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(signatureFile));
                 string public64;
                 // Only ES256 is accepted; a missing "alg", "kid" or "sig" raises
                 // KeyNotFoundException, which the catch below turns into false.
@@ -128,7 +128,7 @@ namespace Lanlemex.DownloadHelper {
             if (!Verify(data, Get(url + ".sig", 4096))) {
                 throw new InvalidDataException("signature");
             }
-            Dictionary<string, object> document = (Dictionary<string, object>)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(data));
+            Dictionary<string, object> document = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(data));
             if ((string)document["product"] != Config.Product) throw new InvalidDataException("product");
             Plan plan = new Plan { Version = (string)document["version"] };
             object remark;

@@ -153,13 +153,12 @@ namespace Lanlemex.DownloadHelper {
         }
 
         void ShowWhere() {
-            string dir = _dir;
-            string root = Path.GetPathRoot(dir);
+            string root = Path.GetPathRoot(_dir);
             long? free = FreeSpace(root);
             // Example: a 3 GB download needs 4 GB free on that drive before the warning goes away.
             long need = _plan.Total + 1073741824L;   // 另留 1 GB 给安装和校验
             _where.ForeColor = free < need ? Color.FromArgb(180, 58, 47) : Color.FromArgb(102, 112, 116);
-            _where.Text = "临时存放到：" + dir + (free == null ? "" : "\n" + root + " 盘剩余 " + Human(free.Value) + (free < need ? "，空间不够，请更改位置" : "；安装完成后自动删除"));
+            _where.Text = "临时存放到：" + _dir + (free == null ? "" : "\n" + root + " 盘剩余 " + Human(free.Value) + (free < need ? "，空间不够，请更改位置" : "；安装完成后自动删除"));
         }
 
         // DriveInfo takes only a drive's root; a network share (\\server\share) has none, so its
@@ -206,7 +205,7 @@ namespace Lanlemex.DownloadHelper {
             CancellationToken token = _cancel.Token;
             // The status callback runs on the download thread, so it is marshalled back to the UI
             // thread.
-            Downloader job = new Downloader(_plan, _dir, Report, s => BeginInvoke(new Action(() => _status.Text = s) as Delegate));
+            Downloader job = new Downloader(_plan, _dir, Report, s => BeginInvoke(new Action(() => _status.Text = s)));
             string failed = null;
             try {
                 await Task.Run(() => job.Run(token));

@@ -81,7 +81,7 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
     private MembershipRuntime(MutableProductFeatureGate featureGate, ProductClientState state,
                               ProductOidcSession session, ProductApiClient api,
                               WindowsDeviceIdentity identity, WindowsDeviceLicenseClient devices)
-        : this(featureGate, state, session, api, identity, devices, new WindowsProtectedStore((string?)null))
+        : this(featureGate, state, session, api, identity, devices, new WindowsProtectedStore())
     { }
 
     public MutableProductFeatureGate FeatureGate { get; }

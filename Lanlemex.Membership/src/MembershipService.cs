@@ -240,7 +240,7 @@ public sealed class MembershipService : IAsyncDisposable
         var tampered = IntegrityMarker.IsTampered(Profile.Code);
         // The status line shows the running operation, falling back to the last finished one when
         // none is active; a tamper marker overrides both.
-        var license = tampered ? StringTable.GetString132() : (string.IsNullOrEmpty(_activeOperation) ? _lastOperation : _activeOperation);
+        var diagnostics = tampered ? StringTable.GetString132() : (string.IsNullOrEmpty(_activeOperation) ? _lastOperation : _activeOperation);
         var selectedFeature = !tampered && Profile.Features.Any(IsFeatureAllowed);
         var detail = tampered ? StringTable.GetString16()
             : selectedFeature && state?.OfflineLicense is { } offline
@@ -250,7 +250,6 @@ public sealed class MembershipService : IAsyncDisposable
                     : StringTable.GetString16();
         var smsReceipt = _smsInteraction?.Receipt;
         var largeAction = signedIn && status != StringTable.GetString131() ? perpetual ? StringTable.GetString144() : FormatTime(expiry) : StringTable.GetString143();
-        var diagnostics = license;
         // Buying is offered when a feature is already allowed or at least one trial use remains.
         var canBuy = !tampered && (selectedFeature || _trialUses?.Remaining > 0);
         // Read once: the browser step clears the field on another thread when it ends.
@@ -302,7 +301,7 @@ public sealed class MembershipService : IAsyncDisposable
                 test = MembershipRuntime.IsTestMode,
                 amount = MembershipRuntime.IsTestMode
                     ? StringTable.GetString154()
-                    : StringTable.GetString152() + ((decimal)_orderView.PriceMinor / 100M).ToString(StringTable.GetString153())
+                    : StringTable.GetString152() + (_orderView.PriceMinor / 100M).ToString(StringTable.GetString153())
             }
             : null;
 

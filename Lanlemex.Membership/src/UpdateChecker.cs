@@ -206,17 +206,15 @@ public sealed class UpdateChecker
         string installRoot,
         CancellationToken cancellationToken = default)
     {
-        var product = productCode;
         var version = (currentVersion ?? string.Empty).Trim();
-        var root = installRoot;
         // The version must be digits and dots only here because it is placed unescaped into the
         // manifest path; a pre-release or build tag such as "1.2.0-beta" is reported as
         // unverified.
-        if (!ProductCodePattern.IsMatch(product ?? string.Empty)
+        if (!ProductCodePattern.IsMatch(productCode ?? string.Empty)
             || !TryParseVersion(version, out _)
             || version.Any(static c => !char.IsAsciiDigit(c) && c != '.')
-            || string.IsNullOrWhiteSpace(root)
-            || !Directory.Exists(root))
+            || string.IsNullOrWhiteSpace(installRoot)
+            || !Directory.Exists(installRoot))
         {
             return (StringTable.GetString199(), Array.Empty<string>());
         }
@@ -231,7 +229,7 @@ public sealed class UpdateChecker
             // For example product "abc" and version "1.2.0" form one path, and the signature path
             // is that same path with a suffix appended, so the pair always refers to the same
             // release.
-            var pair = Uri.EscapeDataString(product!) + StringTable.GetString339() + version + StringTable.GetString25();
+            var pair = Uri.EscapeDataString(productCode!) + StringTable.GetString339() + version + StringTable.GetString25();
             var manifestTask = FetchAsync(client, new Uri(_baseUrl, pair), FileMaxBytes, cts.Token);
             var signatureTask = FetchAsync(client, new Uri(_baseUrl, pair + StringTable.GetString340()), SignatureMaxBytes, cts.Token);
             var manifest = await manifestTask.ConfigureAwait(false);
@@ -242,7 +240,7 @@ public sealed class UpdateChecker
             }
 
             // Hashing every shipped file is disk work, so it runs off the caller's thread.
-            return await Task.Run(() => CompareFiles(manifest, product!, version, root), cancellationToken).ConfigureAwait(false);
+            return await Task.Run(() => CompareFiles(manifest, productCode!, version, installRoot), cancellationToken).ConfigureAwait(false);
         }
         catch (Exception)
         {
