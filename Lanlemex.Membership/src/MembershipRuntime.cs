@@ -60,7 +60,7 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
     private readonly WindowsDeviceIdentity identity;
     private readonly WindowsProtectedStore storage;
     private readonly SemaphoreSlim operationGate = new(1, 1);
-    private readonly SemaphoreSlim installationProfileGate = new(1, 1);
+    private readonly SemaphoreSlim keyGate = new(1, 1);
     private string computerName = ComputerName;
 
     private MembershipRuntime(MutableProductFeatureGate featureGate, ProductClientState state,
@@ -189,7 +189,7 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
         await operationGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try {
             using var operation = session.BeginOperation(cancellationToken);
-            var installationId = await LoadOrCreateDeviceIdAsync(StringTable.GetString259(), StringTable.GetString260(), operation.Token).ConfigureAwait(false);
+            var installationId = await LoadOrCreateKeyAsync(StringTable.GetString259(), StringTable.GetString260(), operation.Token).ConfigureAwait(false);
             var entitlement = await WithSessionRetryAsync(ct => Api.ClaimTrialAsync(installationId, ct), operation.Token).ConfigureAwait(false);
             // Each step is checked against the operation begun above before continuing, so results
             // from a session that changed meanwhile are not applied.
@@ -222,7 +222,7 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
             // The key subject is built from plan id and revision, so each plan revision has its
             // own idempotency key and stored order slot.
             var idempotencyKey = $"{plan.PlanId.ToString(StringTable.GetString96())}{StringTable.GetString272()}{plan.Revision}";
-            var key = await LoadOrCreateDeviceIdAsync(StringTable.GetString273(), idempotencyKey, operation.Token).ConfigureAwait(false);
+            var key = await LoadOrCreateKeyAsync(StringTable.GetString273(), idempotencyKey, operation.Token).ConfigureAwait(false);
             var orderSlot = HashedSlot(idempotencyKey);
             var storedOrderId = await ReadStoredGuidAsync(orderSlot, cancellationToken).ConfigureAwait(false);
             var storedOrder = storedOrderId is { } existingOrderId ? orders?.FirstOrDefault(order => order.Id == existingOrderId) : null;
@@ -234,7 +234,7 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
                 var scope = Scope();
                 storage.Delete(scope, KeySlot(StringTable.GetString273(), idempotencyKey));
                 storage.Delete(scope, orderSlot);
-                key = await LoadOrCreateDeviceIdAsync(StringTable.GetString273(), idempotencyKey, operation.Token).ConfigureAwait(false);
+                key = await LoadOrCreateKeyAsync(StringTable.GetString273(), idempotencyKey, operation.Token).ConfigureAwait(false);
             }
 
             var created = await WithSessionRetryAsync(ct => Api.CreateOrderAsync(plan.PlanId, plan.Revision, key, true, ct), operation.Token).ConfigureAwait(false);
@@ -255,7 +255,7 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
             using var operation = session.BeginOperation(cancellationToken);
             // The payment key is tied to the order id, so a retried payment for the same order
             // reuses the same key.
-            var paymentKey = await LoadOrCreateDeviceIdAsync(StringTable.GetString280(), order.Id.ToString(StringTable.GetString96()), operation.Token).ConfigureAwait(false);
+            var paymentKey = await LoadOrCreateKeyAsync(StringTable.GetString280(), order.Id.ToString(StringTable.GetString96()), operation.Token).ConfigureAwait(false);
             await WithSessionRetryAsync(ct => Api.AcceptDevelopmentPaymentAsync(order.Id, paymentKey, ct), operation.Token).ConfigureAwait(false);
             var confirmedOrder = await WaitForFulfillmentAsync(order.Id, operation.Token).ConfigureAwait(false);
             // Payment succeeded but the order did not reach the fulfilled status within the
@@ -316,7 +316,7 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
         var paymentMethod = IsTestMode ? StringTable.GetString268() : StringTable.GetString159();
         // The checkout key is tied to the order id and uses its own purpose, separate from the
         // payment key.
-        var idempotencyKey = await LoadOrCreateDeviceIdAsync(StringTable.GetString269(), order.Id.ToString(StringTable.GetString96()), operation.Token).ConfigureAwait(false);
+        var idempotencyKey = await LoadOrCreateKeyAsync(StringTable.GetString269(), order.Id.ToString(StringTable.GetString96()), operation.Token).ConfigureAwait(false);
         var result = await WithSessionRetryAsync(ct => Api.CreatePaymentAttemptAsync(order.Id, paymentMethod, idempotencyKey, ct), operation.Token).ConfigureAwait(false);
         session.ValidateOperation(operation);
         return result;
@@ -362,7 +362,7 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
         Devices.Dispose();
         identity.Dispose();
         operationGate.Dispose();
-        installationProfileGate.Dispose();
+        keyGate.Dispose();
         await session.DisposeAsync().ConfigureAwait(false);
     }
 
@@ -440,7 +440,7 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
         try
         {
             var acquisition = await WithSessionRetryAsync(ct => Devices.EnsureAuthorizedAsync(displayName, replaceRevokedDevice, ct), cancellationToken).ConfigureAwait(false);
-            Strict(acquisition);
+            RequireApplied(acquisition);
             RefreshGate();
             return acquisition;
         }
@@ -480,7 +480,7 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
         }
     }
 
-    private static void Strict(DeviceLicenseAcquisition acquisition)
+    private static void RequireApplied(DeviceLicenseAcquisition acquisition)
     {
         // A license that was fetched but not applied is turned into an exception that carries the
         // failure reason.
@@ -526,13 +526,13 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
     /// Reads the key stored for <paramref name="purpose"/> and <paramref name="subject"/> in this
     /// account's scope, or mints and stores a new one, so retries reuse the same value.
     /// </summary>
-    private async Task<string> LoadOrCreateDeviceIdAsync(string purpose, string subject, CancellationToken cancellationToken)
+    private async Task<string> LoadOrCreateKeyAsync(string purpose, string subject, CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(purpose);
         ArgumentException.ThrowIfNullOrWhiteSpace(subject);
         // This gate makes the read, mint and write sequence atomic within this process, so two
         // concurrent callers cannot mint different keys for the same slot.
-        await installationProfileGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await keyGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try {
             var scope = Scope();
             var slot = KeySlot(purpose, subject);
@@ -553,7 +553,7 @@ public sealed partial class MembershipRuntime : IAsyncDisposable
             try { await storage.WriteAsync(scope, slot, bytes, cancellationToken).ConfigureAwait(false); }
             finally { CryptographicOperations.ZeroMemory(bytes); }
             return minted;
-        } finally { installationProfileGate.Release(); }
+        } finally { keyGate.Release(); }
     }
 
     public async Task<MembershipAttestation?> AttestAsync(byte[] challenge, CancellationToken cancellationToken)

@@ -10,7 +10,7 @@ public static partial class PhoneDisplay
 {
     [GeneratedRegex(@"^\d{3}\*{4}\d{4}$")] private static partial Regex Masked();
 
-    [GeneratedRegex(@"^\d{4}\*{4}\d{3}$")] private static partial Regex UnknownWhole();
+    [GeneratedRegex(@"^\d{4}\*{4}\d{3}$")] private static partial Regex LegacyMasked();
 
     /// <summary>Masks a typed number as its first three and last four digits; null unless it is 11 digits starting with 1
     /// after an optional leading 86.</summary>
@@ -36,7 +36,7 @@ public static partial class PhoneDisplay
         if (Masked().IsMatch(v)) return v;
         // Legacy "1381****567" keeps the remembered "138****4567" only when its first three and
         // last three digits agree; otherwise it becomes "138****567".
-        if (UnknownWhole().IsMatch(v))
+        if (LegacyMasked().IsMatch(v))
             return remembered is not null && Masked().IsMatch(remembered) && remembered.AsSpan(0, 3).SequenceEqual(v.AsSpan(0, 3)) && remembered.AsSpan(8).SequenceEqual(v.AsSpan(8))
                 ? remembered
                 : $"{v[..3]}****{v[8..]}";

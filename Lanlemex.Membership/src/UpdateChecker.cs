@@ -472,7 +472,7 @@ public sealed class UpdateChecker
                     null, null, null, null, null, null, null);
             }
 
-            if (!TryMetadataFile(root, out var releaseName, out var releaseHash))
+            if (!TryReleaseFile(root, out var releaseName, out var releaseHash))
             {
                 return new UpdateCheckResult(
                     StringTable.GetString207(), StringTable.GetString208(), currentVersion,
@@ -540,7 +540,7 @@ public sealed class UpdateChecker
     /// The single release file the manifest lists, with its hash in lowercase. Every listed
     /// file must be a plain file name with a hex SHA-256 hash and a positive size.
     /// </summary>
-    private static bool TryMetadataFile(JsonElement root, out string? name, out string? hash)
+    private static bool TryReleaseFile(JsonElement root, out string? name, out string? hash)
     {
         name = null;
         hash = null;
@@ -582,14 +582,14 @@ public sealed class UpdateChecker
         return name is not null;
     }
 
-    /// <summary>A manifest older than the last one seen for this key is refused.</summary>
-    private bool ShouldShow(string instance, DateTimeOffset generatedAt)
+    /// <summary>A manifest older than the last one seen for this product is refused.</summary>
+    private bool ShouldShow(string productCode, DateTimeOffset generatedAt)
     {
         try
         {
             // The marker is one file per product code; the code has already matched the product
             // pattern before it reaches this path.
-            var marker = Path.Combine(_stateDirectory, $"{instance}.seen");
+            var marker = Path.Combine(_stateDirectory, $"{productCode}.seen");
             if (File.Exists(marker) && TryParseUtcGeneratedAt(File.ReadAllText(marker).Trim(), out var last))
             {
                 if (generatedAt < last)
