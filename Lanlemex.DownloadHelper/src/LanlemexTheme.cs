@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace Lanlemex.DownloadHelper
 {
-    /// <summary>The updater window's colours and the plain controls it is built from.</summary>
+    /// <summary>The windows' colours and the plain controls the updater window is built from.</summary>
     static class LanlemexTheme
     {
         public static readonly Color Accent = Color.FromArgb(0x2A, 0x6F, 0x78);

@@ -70,10 +70,10 @@ namespace Lanlemex.DownloadHelper {
             };
 
             Place(_detail, 28, 122, 464, 22);
-            _detail.ForeColor = Color.FromArgb(102, 112, 116);
+            _detail.ForeColor = LanlemexTheme.Muted;
 
             Place(_where, 28, 150, 464, 40);
-            _where.ForeColor = Color.FromArgb(102, 112, 116);
+            _where.ForeColor = LanlemexTheme.Muted;
 
             Place(_action, 372, 202, 120, 32);
             _action.Text = "开始下载";
@@ -157,7 +157,7 @@ namespace Lanlemex.DownloadHelper {
             long? free = FreeSpace(root);
             // Example: a 3 GB download needs 4 GB free on that drive before the warning goes away.
             long need = _plan.Total + 1073741824L;   // 另留 1 GB 给安装和校验
-            _where.ForeColor = free < need ? Color.FromArgb(180, 58, 47) : Color.FromArgb(102, 112, 116);
+            _where.ForeColor = free < need ? Color.FromArgb(180, 58, 47) : LanlemexTheme.Muted;
             _where.Text = "临时存放到：" + _dir + (free == null ? "" : "\n" + root + " 盘剩余 " + Human(free.Value) + (free < need ? "，空间不够，请更改位置" : "；安装完成后自动删除"));
         }
 
