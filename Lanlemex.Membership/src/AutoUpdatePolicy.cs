@@ -88,7 +88,7 @@ public static class AutoUpdatePolicy
         // For listed products the assisted path is taken until ReadyVersion matches the target
         // version.
         var action = hasRepair ? UpdateCheckResult.AutoUpdateRepair
-            : ElevatedOptions.Contains(productCode) && state.ReadyVersion != version
+            : ElevatedProducts.Contains(productCode) && state.ReadyVersion != version
                 ? UpdateCheckResult.AutoUpdateAssist : UpdateCheckResult.AutoUpdateAuto;
         return result with { AutoUpdate = action, UpdaterPath = updater };
     }
@@ -120,7 +120,7 @@ public static class AutoUpdatePolicy
     /// <summary>
     /// Ordinal: product codes must match case exactly.
     /// </summary>
-    private static readonly HashSet<string> ElevatedOptions = new(StringComparer.Ordinal) { "wuzhe", "claude", "codex" };
+    private static readonly HashSet<string> ElevatedProducts = new(StringComparer.Ordinal) { "wuzhe", "claude", "codex" };
 
     private static string StringProperty(JsonElement root, string name) =>
         root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String

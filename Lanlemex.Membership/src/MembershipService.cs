@@ -241,9 +241,9 @@ public sealed class MembershipService : IAsyncDisposable
         // The status line shows the running operation, falling back to the last finished one when
         // none is active; a tamper marker overrides both.
         var diagnostics = tampered ? StringTable.GetString132() : (string.IsNullOrEmpty(_activeOperation) ? _lastOperation : _activeOperation);
-        var selectedFeature = !tampered && Profile.Features.Any(IsFeatureAllowed);
+        var featureAllowed = !tampered && Profile.Features.Any(IsFeatureAllowed);
         var detail = tampered ? StringTable.GetString16()
-            : selectedFeature && state?.OfflineLicense is { } offline
+            : featureAllowed && state?.OfflineLicense is { } offline
                 ? (state.Network == NetworkState.Offline ? StringTable.GetString134() : StringTable.GetString133()) + StringTable.GetString135() + FormatTime(offline.ExpiresAt)
                 : signedIn && (status == StringTable.GetString127() || status == StringTable.GetString126() || status == StringTable.GetString128())
                     ? _runtime?.AuthorizationFailureMessage?.Contains(StringTable.GetString92(), StringComparison.Ordinal) == true ? StringTable.GetString139() : _runtime?.AuthorizationFailureMessage?.Contains(StringTable.GetString136(), StringComparison.Ordinal) == true ? StringTable.GetString138() : StringTable.GetString137()
@@ -251,7 +251,7 @@ public sealed class MembershipService : IAsyncDisposable
         var smsReceipt = _smsInteraction?.Receipt;
         var largeAction = signedIn && status != StringTable.GetString131() ? perpetual ? StringTable.GetString144() : FormatTime(expiry) : StringTable.GetString143();
         // Buying is offered when a feature is already allowed or at least one trial use remains.
-        var canBuy = !tampered && (selectedFeature || _trialUses?.Remaining > 0);
+        var canBuy = !tampered && (featureAllowed || _trialUses?.Remaining > 0);
         // Read once: the browser step clears the field on another thread when it ends.
         var challenge = signedIn || _smsInteraction is not { } interaction ? null : new
         {
@@ -316,7 +316,7 @@ public sealed class MembershipService : IAsyncDisposable
             status = signedIn ? status : StringTable.GetString124(),
             detail = signedIn ? perpetual ? StringTable.GetString142() : status == StringTable.GetString131() ? StringTable.GetString131() : StringTable.GetString141() : null,
             largeAction = largeAction,
-            subscribed = selectedFeature,
+            subscribed = featureAllowed,
             notice = detail,
             diagnostics = diagnostics,
             trial = _trialUses is null ? null : new { limit = _trialUses.Limit, used = _trialUses.Used, remaining = _trialUses.Remaining, receipt = _trialUses.Receipt },
