@@ -13,7 +13,7 @@ using System.Windows.Forms;
 
 namespace Lanlemex.DownloadHelper {
     sealed class MainForm : Form {
-        static readonly Color Accent = Color.FromArgb(0x2A, 0x6F, 0x78);
+        static readonly Color Accent = LanlemexTheme.Accent;
 
         readonly Label _title = new Label();
         readonly Label _status = new Label();
