@@ -262,7 +262,7 @@ namespace Lanlemex.DownloadHelper {
             _retries = retries;
         }
 
-        static string Hash(string path, CancellationToken token) {
+        internal static string Hash(string path, CancellationToken token) {
             using (SHA256 sha = SHA256.Create())
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1048576)) {
                 byte[] buffer = new byte[1048576];

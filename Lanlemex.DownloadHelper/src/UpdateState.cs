@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
 
 namespace Lanlemex.DownloadHelper
@@ -132,9 +132,7 @@ namespace Lanlemex.DownloadHelper
             string hash = known != null && known.StartsWith(stamp, StringComparison.Ordinal) ? known.Substring(stamp.Length) : null;
             if (hash == null)
             {
-                using (var sha = SHA256.Create())
-                using (var stream = File.OpenRead(path))
-                    hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+                hash = Downloader.Hash(path, CancellationToken.None);
                 _entries[path] = stamp + hash;
             }
             return string.Equals(hash, sha256, StringComparison.OrdinalIgnoreCase);
